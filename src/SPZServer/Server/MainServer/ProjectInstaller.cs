@@ -1,0 +1,53 @@
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace MainServer
+{
+	[RunInstaller(true)]
+	public class ProjectInstaller : Installer
+	{
+	  private ServiceProcessInstaller serviceProcessInstaller1;
+	  private ServiceInstaller serviceInstaller1;
+	  private System.ComponentModel.IContainer components = null;
+
+		public ProjectInstaller()
+		{
+			InitializeComponent();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+		  if (disposing && (components != null))
+		  {
+			components.Dispose();
+		  }
+		  base.Dispose(disposing);
+		}
+
+		private void InitializeComponent()
+		{
+		  this.serviceProcessInstaller1 = new System.ServiceProcess.ServiceProcessInstaller();
+		  this.serviceInstaller1 = new System.ServiceProcess.ServiceInstaller();
+		  // 
+		  // serviceProcessInstaller1
+		  // 
+		  this.serviceProcessInstaller1.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+		  this.serviceProcessInstaller1.Password = null;
+		  this.serviceProcessInstaller1.Username = null;
+		  // 
+		  // serviceInstaller1
+		  // 
+		  this.serviceInstaller1.Description = "Main SPZ Service";
+		  this.serviceInstaller1.DisplayName = "SPZ Main";
+		  this.serviceInstaller1.ServiceName = "MainService";
+		  this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+		  // 
+		  // ProjectInstaller
+		  // 
+		  this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.serviceProcessInstaller1,
+            this.serviceInstaller1});
+		}
+	}
+}

@@ -450,8 +450,8 @@ namespace MainServer
                 var worksheet = workBook.Worksheets.Add(dt2);
 
                 var ws = worksheet.Protect("123");
-                ws.AutoFilter = true;
-                ws.Sort = true;
+                ws.AllowElement(XLSheetProtectionElements.AutoFilter);
+                ws.AllowElement(XLSheetProtectionElements.Sort);
 
                 string filePath = m_si.m_PicturePath + "\\exp\\exp_" + System.DateTime.Now.ToString("dd.MM.yyyy.fff") + ".xlsx";
 

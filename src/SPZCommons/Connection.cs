@@ -1,0 +1,537 @@
+using System;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Text;
+using MySqlConnector;
+
+namespace SPZCommons
+{
+    /// <summary>
+    /// Connection to the SPZ database: everything MainServer and its RPC clients keep
+    /// </summary>
+    public class Connection
+    {
+        public LogFile logMain = new LogFile("Connection");
+
+        // answers of the TCP devices handed in by the SPZ servers, shared by all connections
+        static readonly StringBuilder m_response = new StringBuilder();
+
+        private bool m_bRemote;
+        private string m_server = "";
+        private string m_database = "";
+        private string m_user = "";
+        private string m_password = "";
+        private string m_conString = "";
+
+        private string m_fileFormat = "{1:yyyyMMdd_HHmmss}_{0}";
+        private string m_pictureFormat = "jpg";
+        private bool m_writeIntoPicture = false;
+        private string m_imageDirectory = "";
+
+        public Connection(bool bRemote)
+        {
+            m_bRemote = bRemote;
+        }
+
+        #region helpers
+
+        private MySqlCommand Command(MySqlConnection con, string sql, object[] args)
+        {
+            MySqlCommand cmd = new MySqlCommand(sql, con);
+            foreach (object a in args)
+                cmd.Parameters.Add(new MySqlParameter { Value = a });
+            return cmd;
+        }
+
+        private int Execute(string sql, params object[] args)
+        {
+            using (MySqlConnection con = new MySqlConnection(m_conString))
+            {
+                con.Open();
+                return Command(con, sql, args).ExecuteNonQuery();
+            }
+        }
+
+        private object Scalar(string sql, params object[] args)
+        {
+            using (MySqlConnection con = new MySqlConnection(m_conString))
+            {
+                con.Open();
+                object o = Command(con, sql, args).ExecuteScalar();
+                return o == DBNull.Value ? null : o;
+            }
+        }
+
+        private DataTable Table(string sql, params object[] args)
+        {
+            using (MySqlConnection con = new MySqlConnection(m_conString))
+            {
+                con.Open();
+                DataTable dt = new DataTable();
+                using (MySqlDataReader r = Command(con, sql, args).ExecuteReader())
+                    dt.Load(r);
+                return dt;
+            }
+        }
+
+        private T TableMsg<T>(string tableName, string sql, params object[] args) where T : GetTableMSG, new()
+        {
+            T msg = new T { m_tableName = tableName };
+            msg.SetDatatable(Table(sql, args));
+            return msg;
+        }
+
+        // moves the rows of a table matching the condition into another table of the same columns
+        private int MoveRows(string from, string to, string where, params object[] args)
+        {
+            return Execute("REPLACE INTO " + to + " SELECT * FROM " + from + " WHERE " + where + "; DELETE FROM " + from + " WHERE " + where, args.Concat(args).ToArray());
+        }
+
+        // records a SPZ server that calls with its hwToken
+        private void RegisterServer(string hwToken, string macAddress, string ip)
+        {
+            if (!string.IsNullOrEmpty(hwToken))
+                Execute("INSERT INTO spzservers (hwtoken, mac, ip, ticks) VALUES (?, ?, ?, ?) ON DUPLICATE KEY UPDATE mac = VALUES(mac), ip = VALUES(ip), ticks = VALUES(ticks)", hwToken, macAddress, ip, DateTime.Now.Ticks);
+        }
+
+        #endregion
+
+        #region connection
+
+        public bool InitMainServer(string name)
+        {
+            logMain = new LogFile(name);
+            return Init();
+        }
+
+        public bool Init()
+        {
+            ActualizeSettings();
+            return SPZTSSTESTCONNECTION();
+        }
+
+        public void ActualizeSettings()
+        {
+            m_server = Settings.GetValue("server", 2);
+            m_database = Settings.GetValue("database", 2);
+            m_user = Settings.GetValue("user", 2);
+            string pass = Settings.GetValue("password", 2);
+            if (pass != "")
+                Crypto.DecryptString(ref pass, pass);
+            m_password = pass;
+            CreateConString();
+        }
+
+        public void ChangeUser(string sUser)
+        {
+            m_user = sUser;
+            CreateConString();
+        }
+
+        public void ChangePassword(string sPass)
+        {
+            m_password = sPass;
+            CreateConString();
+        }
+
+        public void ChangeDatabase(string sDatabase)
+        {
+            m_database = sDatabase;
+            CreateConString();
+        }
+
+        public void ChangeServer(string sServer)
+        {
+            m_server = sServer;
+            CreateConString();
+        }
+
+        public void CreateConString()
+        {
+            m_conString = new MySqlConnectionStringBuilder { Server = m_server, Database = m_database, UserID = m_user, Password = m_password }.ConnectionString;
+        }
+
+        public bool SPZTSSTESTCONNECTION()
+        {
+            try
+            {
+                using (MySqlConnection con = new MySqlConnection(m_conString))
+                    con.Open();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                logMain.Log(ex, "SPZTSSTESTCONNECTION");
+                return false;
+            }
+        }
+
+        #endregion
+
+        #region tables
+
+        public GetTableMSG GetTableAsDataset(string tableName)
+        {
+            return TableMsg<GetTableMSG>(tableName, "SELECT * FROM " + tableName);
+        }
+
+        public GetTableMSG GetTableAsDatasetCustom(string sql)
+        {
+            try
+            {
+                return TableMsg<GetTableMSG>("custom", sql);
+            }
+            catch (Exception ex)
+            {
+                logMain.Log(ex, "GetTableAsDatasetCustom " + sql);
+                return null;
+            }
+        }
+
+        public bool SetTableAsDataset(GetTableMSG gtm)
+        {
+            DataTable dt = gtm.GetDatatable();
+            string cols = string.Join(", ", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            string values = string.Join(", ", dt.Columns.Cast<DataColumn>().Select(c => "?"));
+            foreach (DataRow dr in dt.Rows)
+                Execute("REPLACE INTO " + gtm.m_tableName + " (" + cols + ") VALUES (" + values + ")", dr.ItemArray);
+            return true;
+        }
+
+        public bool DelRowsFromTableAsDataset(GetTableMSG retMsg)
+        {
+            foreach (DataRow dr in retMsg.GetDatatable().Rows)
+                Execute("DELETE FROM " + retMsg.m_tableName + " WHERE id = ?", dr["id"]);
+            return true;
+        }
+
+        public void CustomExecuteNonQuery(string sql)
+        {
+            Execute(sql);
+        }
+
+        public long GetCountofSelect(string str)
+        {
+            return Table(str).Rows.Count;
+        }
+
+        #endregion
+
+        #region settings and servers
+
+        public GetSettingsMsg GetSettings(long typeOfSettings, string hwToken, string macAddress, string ip)
+        {
+            RegisterServer(hwToken, macAddress, ip);
+            DataTable dt = Table("SELECT settings, ticks FROM settings WHERE type = ? AND mac = ?", typeOfSettings, macAddress);
+            if (dt.Rows.Count == 0)
+                return new GetSettingsMsg { bRet = false };
+            return new GetSettingsMsg { bRet = true, m_settings = (string)dt.Rows[0]["settings"], m_lastTicks = (long)dt.Rows[0]["ticks"] };
+        }
+
+        public void WriteNewSettings(string newSettings, int typeOfSettings, string macAddress)
+        {
+            Execute("REPLACE INTO settings (type, mac, settings, ticks) VALUES (?, ?, ?, ?)", typeOfSettings, macAddress, newSettings, DateTime.Now.Ticks);
+        }
+
+        public void DelFromSettingsFromSettings(string mac, int type)
+        {
+            Execute("DELETE FROM settings WHERE type = ? AND mac = ?", type, mac);
+        }
+
+        public RetClass GetRealTimeTicks(string hwToken, string macAddress, string ip)
+        {
+            throw new NotImplementedException();
+        }
+
+        public int CheckDatabase(int dtbVersion, int dtbMinVersion, string hwToken, string macAddress, string ip)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ServersInfo GetServersInfo()
+        {
+            throw new NotImplementedException();
+        }
+
+        public string GetHWTokenORFail(string ip)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UpdateVersionOfSPZserver(string hwToken, string version)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string GetVersionOfSPZserver(string hwToken)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string GetVersionOfMainServer()
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+
+        #region cars
+
+        public void WriteInput(long inputTime, PlateInfo plate, string inputName, int inList, string name, string company, string note, string gate, bool allow, int emergency)
+        {
+            throw new NotImplementedException();
+        }
+
+        public OutputCandidateMsg GetCandidateForOutput(string plate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void WriteOutput(PlateInfo plate, long outputTime, string outputGate, int parkPrice, bool allow, int inList, string name, string company, string note, int emergency)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void InsertToCWOorCR(int id, string txtPlate, string txtCompany, string txtName, string txtNote, long mTicks, string mGateId, string tablename)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool DelFromCWOandInsertToCarResults(int id_new, int id_old, string txtPlate, string txtCompany, string txtName, string txtNote, long mTicks, string mGateId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool InsertToCR_WithoutIn(string txtPlate, string txtCompany, string txtName, string txtNote, long mTicks, string mGateId, string tablename)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void InsertToOtherTables(int idOfNewrec, string table, string plate, int action, ESPZNotAllowed WhyNotAllowed)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DelCarFromCustomTable(int id_rec, string tablename)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool UpdateRecord(UpdateRecordStruct uStruct)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void MoveToMirror(int days, int mirrorDays)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+
+        #region waiting cars
+
+        public void WriteWaitingCar(long ticks, PlateInfo plate, string gateId, int gateType, DriverInfo driver)
+        {
+            throw new NotImplementedException();
+        }
+
+        public GetTableMSG GetFirstWaiting(string tableName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool StillExistWaitingCar(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool DeleteWaitingCar(int id, int action, string plate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DelFromWCAndInsertToCDIorCDOafterInput(string plate, string gate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DelFromWCAndInsertToCDIorCDOafterOutput(string plate, string gate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void WriteWaitingOrder(long ticks, string gateID, int emergency)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool DeleteWaitingOrder(string gateID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WaitingOrdersMsg GetWaitingOrders()
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+
+        #region lists, companies, users, log
+
+        public GetListMsg GetList(int listType)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UpdateOnePass(int listType, string plate, int value)
+        {
+            throw new NotImplementedException();
+        }
+
+        public GetCompaniesMsg GetCompanies()
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool SaveCompanies(GetTableMSG gtm)
+        {
+            throw new NotImplementedException();
+        }
+
+        public UserPermissions CheckUser(string userName, string hashPass)
+        {
+            throw new NotImplementedException();
+        }
+
+        public int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete, bool companies, string gatesss, bool popuphold, string company)
+        {
+            throw new NotImplementedException();
+        }
+
+        public int DeleteUser(string userName, int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void ChangeUserPass(string userName, string hashPass)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void WriteLog(string message, string id, long ticks, int msgType, string dateTime)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+
+        #region images
+
+        public void SetFileFormat(string fileFormat)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SetPictureFormat(string pictureFormat)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SetWriteIntoPicture(bool writeIntoPicture)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SetImageDirectory(string directory, bool bCreate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SaveImage(ImageInfoMsg msg)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ImageInfoMsg GetImage(ImageInfoMsg msg)
+        {
+            throw new NotImplementedException();
+        }
+
+        public ImagesInfoMsg GetImages(ImageInfoMsg msg)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DeleteImages(int days, string dir)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+
+        #region updates of the SPZ servers
+
+        public bool PastePartOfUpdateFile(string file, int size, string fName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool CheckSumAndInstall(long kb, int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string GetLatestVersion()
+        {
+            throw new NotImplementedException();
+        }
+
+        public int GetCountofSizeSPZupdateFile()
+        {
+            throw new NotImplementedException();
+        }
+
+        public string DownloadPartOfSpzserverUpdate(int count)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RestartSPZserver()
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+
+        #region custom parameters
+
+        public void SaveCustomParam(string data, string gateID, int paramNumber, int inputType, bool bIfLast)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void ResponseFromTcpAcquired(string responseString)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string Get_ResponseFromTcpAcquired()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Clear_ResponseFromTcpAcquired(int begin, int end)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+    }
+}

@@ -436,22 +436,24 @@ namespace SPZCommons
 
         public void SetFileFormat(string fileFormat)
         {
-            throw new NotImplementedException();
+            m_fileFormat = fileFormat;
         }
 
         public void SetPictureFormat(string pictureFormat)
         {
-            throw new NotImplementedException();
+            m_pictureFormat = pictureFormat;
         }
 
         public void SetWriteIntoPicture(bool writeIntoPicture)
         {
-            throw new NotImplementedException();
+            m_writeIntoPicture = writeIntoPicture;
         }
 
         public void SetImageDirectory(string directory, bool bCreate)
         {
-            throw new NotImplementedException();
+            m_imageDirectory = directory;
+            if (bCreate)
+                Directory.CreateDirectory(Path.Combine(directory, "exp"));
         }
 
         public void SaveImage(ImageInfoMsg msg)

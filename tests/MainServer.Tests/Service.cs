@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using MainServer;
@@ -16,17 +18,29 @@ namespace MainServer.Tests
 	public class Service : IDisposable
 	{
 		public readonly WorkingThread m_thread = new WorkingThread();
+		public readonly string m_pictures = Path.Combine(Path.GetTempPath(), "spz-pictures-" + Guid.NewGuid().ToString("N"));
+		public readonly string m_oldLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "2000-01-01.log");
+		public TcpClient m_barixClient;
+		private TcpListener m_barix = new TcpListener(IPAddress.Loopback, 1000);
 		private TcpClient m_client;
 		private int m_id;
 
 		public Service()
 		{
+			Directory.CreateDirectory(Path.GetDirectoryName(m_oldLog));
+			File.WriteAllText(m_oldLog, "");
+			m_barix.Start();
 			Assert.True(m_thread.Init());
 			for (int i = 0; m_client == null; i++)
 			{
 				try { m_client = new TcpClient("127.0.0.1", 36363); }
 				catch (SocketException) { if (i > 50) throw; Thread.Sleep(100); }
 			}
+			Call("WriteNewSettings", "<settings><barixIP>127.0.0.1</barixIP><picturePath>" + m_pictures + "</picturePath>"
+				+ "<pictureFormat>png</pictureFormat><writeIntoPicture>true</writeIntoPicture></settings>", (int)GetSettingsMsg.eSType.MAIN_SERVER, "");
+			if (Until(m_barix.Pending))
+				m_barixClient = m_barix.AcceptTcpClient();
+			Thread.Sleep(5500); // every client session takes the applied settings within 5 s
 		}
 
 		public object Call(string method, params object[] args)
@@ -62,6 +76,7 @@ namespace MainServer.Tests
 		{
 			m_client.Close();
 			m_thread.Stop();
+			m_barix.Stop();
 		}
 	}
 

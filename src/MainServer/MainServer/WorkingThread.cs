@@ -93,6 +93,9 @@ namespace MainServer
                 controlSettingsThread = new Thread(new ThreadStart(this.ControlMainSettingsThread));
                 controlSettingsThread.Start();
 
+                parkingThread = new Thread(new ThreadStart(this.CheckParkingCount));
+                parkingThread.Start();
+
                 bEnd = false;
                 m_bInit = true;
             }
@@ -453,7 +456,7 @@ namespace MainServer
                 ws.AllowElement(XLSheetProtectionElements.AutoFilter);
                 ws.AllowElement(XLSheetProtectionElements.Sort);
 
-                string filePath = m_si.m_PicturePath + "\\exp\\exp_" + System.DateTime.Now.ToString("dd.MM.yyyy.fff") + ".xlsx";
+                string filePath = Path.Combine(m_si.m_PicturePath, "exp", "exp_" + System.DateTime.Now.ToString("dd.MM.yyyy.fff") + ".xlsx");
 
                 workBook.SaveAs(filePath);
 
@@ -606,7 +609,17 @@ namespace MainServer
         {
             try
             {
-              
+                long lastCount = -1;
+                while (!bEnd)
+                {
+                    long count = m_connection.GetCountofSelect("SELECT id FROM carresults WHERE ticksinput != 0 AND ticksoutput = 0");
+                    if (count != lastCount)
+                    {
+                        SetNewParkingValue((int)count);
+                        lastCount = count;
+                    }
+                    Thread.Sleep(5000);
+                }
             }
             catch (Exception ex)
             {

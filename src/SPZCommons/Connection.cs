@@ -516,22 +516,25 @@ namespace SPZCommons
 
         public void SaveCustomParam(string data, string gateID, int paramNumber, int inputType, bool bIfLast)
         {
-            throw new NotImplementedException();
+            Execute("REPLACE INTO customparams (gate, param, value, inputtype, iflast, ticks) VALUES (?, ?, ?, ?, ?, ?)", gateID, paramNumber, data, inputType, bIfLast, DateTime.Now.Ticks);
         }
 
         public void ResponseFromTcpAcquired(string responseString)
         {
-            throw new NotImplementedException();
+            lock (m_response)
+                m_response.Append(responseString);
         }
 
         public string Get_ResponseFromTcpAcquired()
         {
-            throw new NotImplementedException();
+            lock (m_response)
+                return m_response.ToString();
         }
 
         public void Clear_ResponseFromTcpAcquired(int begin, int end)
         {
-            throw new NotImplementedException();
+            lock (m_response)
+                m_response.Remove(begin, end - begin);
         }
 
         #endregion

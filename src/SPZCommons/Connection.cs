@@ -284,52 +284,62 @@ namespace SPZCommons
 
         public void WriteInput(long inputTime, PlateInfo plate, string inputName, int inList, string name, string company, string note, string gate, bool allow, int emergency)
         {
-            throw new NotImplementedException();
+            Execute("INSERT INTO carresults (plate, country, speed, ticksinput, inputname, inlist, name, company, note, inputgate, allowinput, emergency) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
+                plate.m_plate, plate.m_country, plate.m_speed, inputTime, inputName, inList, name, company, note, gate, allow, emergency);
         }
 
         public OutputCandidateMsg GetCandidateForOutput(string plate)
         {
-            throw new NotImplementedException();
+            DataTable dt = Table("SELECT id, ticksinput, inputgate, name, company, note FROM carresults WHERE plate = ? AND ticksinput != 0 AND ticksoutput = 0 ORDER BY id DESC LIMIT 1", plate);
+            if (dt.Rows.Count == 0)
+                return new OutputCandidateMsg { bRet = false };
+            DataRow dr = dt.Rows[0];
+            return new OutputCandidateMsg { bRet = true, m_id = (int)dr["id"], m_ticksInput = (long)dr["ticksinput"], m_inputGate = (string)dr["inputgate"], m_name = (string)dr["name"], m_company = (string)dr["company"], m_note = (string)dr["note"] };
         }
 
         public void WriteOutput(PlateInfo plate, long outputTime, string outputGate, int parkPrice, bool allow, int inList, string name, string company, string note, int emergency)
         {
-            throw new NotImplementedException();
+            object[] values = { outputTime, outputGate, parkPrice, allow, inList, name, company, note, emergency, plate.m_plate };
+            if (Execute("UPDATE carresults SET ticksoutput = ?, outputgate = ?, parkprice = ?, allowoutput = ?, inlist = ?, name = ?, company = ?, note = ?, emergency = ? WHERE plate = ? AND ticksinput != 0 AND ticksoutput = 0 ORDER BY id DESC LIMIT 1", values) == 0)
+                Execute("INSERT INTO carresults (ticksoutput, outputgate, parkprice, allowoutput, inlist, name, company, note, emergency, plate, country, speed) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)", values.Concat(new object[] { plate.m_country, plate.m_speed }).ToArray());
         }
 
         public void InsertToCWOorCR(int id, string txtPlate, string txtCompany, string txtName, string txtNote, long mTicks, string mGateId, string tablename)
         {
-            throw new NotImplementedException();
+            Execute("INSERT INTO " + tablename + " (id, plate, company, name, note, ticksinput, inputgate) VALUES (?, ?, ?, ?, ?, ?, ?)", id, txtPlate, txtCompany, txtName, txtNote, mTicks, mGateId);
         }
 
         public bool DelFromCWOandInsertToCarResults(int id_new, int id_old, string txtPlate, string txtCompany, string txtName, string txtNote, long mTicks, string mGateId)
         {
-            throw new NotImplementedException();
+            return Execute("INSERT INTO carresults (id, plate, company, name, note, ticksoutput, outputgate, country, speed, ticksinput, inputname, inputgate, inlist, allowinput, emergency) "
+                + "SELECT ?, ?, ?, ?, ?, ?, ?, country, speed, ticksinput, inputname, inputgate, inlist, allowinput, emergency FROM carswithoutoutput WHERE id = ?; DELETE FROM carswithoutoutput WHERE id = ?",
+                id_new, txtPlate, txtCompany, txtName, txtNote, mTicks, mGateId, id_old, id_old) > 1;
         }
 
         public bool InsertToCR_WithoutIn(string txtPlate, string txtCompany, string txtName, string txtNote, long mTicks, string mGateId, string tablename)
         {
-            throw new NotImplementedException();
+            return Execute("INSERT INTO " + tablename + " (plate, company, name, note, ticksoutput, outputgate) VALUES (?, ?, ?, ?, ?, ?)", txtPlate, txtCompany, txtName, txtNote, mTicks, mGateId) == 1;
         }
 
         public void InsertToOtherTables(int idOfNewrec, string table, string plate, int action, ESPZNotAllowed WhyNotAllowed)
         {
-            throw new NotImplementedException();
+            Execute("INSERT INTO " + table + " (id, plate, action, reason) VALUES (?, ?, ?, ?)", idOfNewrec, plate, action, (int)WhyNotAllowed);
         }
 
         public void DelCarFromCustomTable(int id_rec, string tablename)
         {
-            throw new NotImplementedException();
+            Execute("DELETE FROM " + tablename + " WHERE id = ?", id_rec);
         }
 
         public bool UpdateRecord(UpdateRecordStruct uStruct)
         {
-            throw new NotImplementedException();
+            return Execute("UPDATE " + uStruct.m_table + " SET plate = ?, name = ?, company = ?, note = ? WHERE id = ?", uStruct.m_plate, uStruct.m_name, uStruct.m_company, uStruct.m_note, uStruct.m_id) > 0;
         }
 
         public void MoveToMirror(int days, int mirrorDays)
         {
-            throw new NotImplementedException();
+            MoveRows("carresults", "carresultsmirror", "GREATEST(ticksinput, ticksoutput) < ?", DateTime.Now.AddDays(-days).Ticks);
+            Execute("DELETE FROM carresultsmirror WHERE GREATEST(ticksinput, ticksoutput) < ?", DateTime.Now.AddDays(-mirrorDays).Ticks);
         }
 
         #endregion
@@ -338,47 +348,49 @@ namespace SPZCommons
 
         public void WriteWaitingCar(long ticks, PlateInfo plate, string gateId, int gateType, DriverInfo driver)
         {
-            throw new NotImplementedException();
+            Execute("INSERT INTO waitingcars (ticks, plate, country, gate, gatetype, name, company, note) VALUES (?, ?, ?, ?, ?, ?, ?, ?)",
+                ticks, plate.m_plate, plate.m_country, gateId, gateType, driver.m_name, driver.m_company, driver.m_note);
         }
 
         public GetTableMSG GetFirstWaiting(string tableName)
         {
-            throw new NotImplementedException();
+            return TableMsg<GetTableMSG>(tableName, "SELECT * FROM " + tableName + " ORDER BY id LIMIT 1");
         }
 
         public bool StillExistWaitingCar(int id)
         {
-            throw new NotImplementedException();
+            return GetCountofSelect("SELECT id FROM waitingcars WHERE id = " + id) > 0;
         }
 
         public bool DeleteWaitingCar(int id, int action, string plate)
         {
-            throw new NotImplementedException();
+            logMain.Log("DeleteWaitingCar " + id + " action " + action + " " + plate);
+            return Execute("DELETE FROM waitingcars WHERE id = ?", id) > 0;
         }
 
         public void DelFromWCAndInsertToCDIorCDOafterInput(string plate, string gate)
         {
-            throw new NotImplementedException();
+            MoveRows("waitingcars", "cdi", "plate = ? AND gate = ?", plate, gate);
         }
 
         public void DelFromWCAndInsertToCDIorCDOafterOutput(string plate, string gate)
         {
-            throw new NotImplementedException();
+            MoveRows("waitingcars", "cdo", "plate = ? AND gate = ?", plate, gate);
         }
 
         public void WriteWaitingOrder(long ticks, string gateID, int emergency)
         {
-            throw new NotImplementedException();
+            Execute("REPLACE INTO waitingorders (gate, ticks, emergency) VALUES (?, ?, ?)", gateID, ticks, emergency);
         }
 
         public bool DeleteWaitingOrder(string gateID)
         {
-            throw new NotImplementedException();
+            return Execute("DELETE FROM waitingorders WHERE gate = ?", gateID) > 0;
         }
 
         public WaitingOrdersMsg GetWaitingOrders()
         {
-            throw new NotImplementedException();
+            return TableMsg<WaitingOrdersMsg>("waitingorders", "SELECT * FROM waitingorders");
         }
 
         #endregion

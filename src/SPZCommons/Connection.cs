@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
 using MySqlConnector;
@@ -32,6 +31,9 @@ namespace SPZCommons
         private string m_pictureFormat = "jpg";
         private bool m_writeIntoPicture = false;
         private string m_imageDirectory = "";
+
+        // file name of the newest update of the SPZ servers
+        const string m_latestUpdate = "(SELECT fname FROM updates ORDER BY id DESC LIMIT 1)";
 
         public Connection(bool bRemote)
         {
@@ -90,6 +92,11 @@ namespace SPZCommons
         private int MoveRows(string from, string to, string where, params object[] args)
         {
             return Execute("REPLACE INTO " + to + " SELECT * FROM " + from + " WHERE " + where + "; DELETE FROM " + from + " WHERE " + where, args.Concat(args).ToArray());
+        }
+
+        private ImageInfoMsg ReadImage(DataRow dr)
+        {
+            return new ImageInfoMsg { bRet = true, m_recId = (int)dr["recid"], m_bInput = (bool)dr["input"], m_path = (string)dr["path"], m_data = File.ReadAllBytes((string)dr["path"]) };
         }
 
         // records a SPZ server that calls with its hwToken
@@ -245,37 +252,40 @@ namespace SPZCommons
 
         public RetClass GetRealTimeTicks(string hwToken, string macAddress, string ip)
         {
-            throw new NotImplementedException();
+            RegisterServer(hwToken, macAddress, ip);
+            return new RetClass { bRet = true, m_ticks = DateTime.Now.Ticks };
         }
 
         public int CheckDatabase(int dtbVersion, int dtbMinVersion, string hwToken, string macAddress, string ip)
         {
-            throw new NotImplementedException();
+            RegisterServer(hwToken, macAddress, ip);
+            int version = Convert.ToInt32(Scalar("SELECT MAX(version) FROM dbversion"));
+            return version < dtbMinVersion ? -1 : version > dtbVersion ? 1 : 0;
         }
 
         public ServersInfo GetServersInfo()
         {
-            throw new NotImplementedException();
+            return TableMsg<ServersInfo>("spzservers", "SELECT * FROM spzservers");
         }
 
         public string GetHWTokenORFail(string ip)
         {
-            throw new NotImplementedException();
+            return (string)Scalar("SELECT hwtoken FROM spzservers WHERE ip = ?", ip) ?? "FAIL";
         }
 
         public void UpdateVersionOfSPZserver(string hwToken, string version)
         {
-            throw new NotImplementedException();
+            Execute("UPDATE spzservers SET version = ? WHERE hwtoken = ?", version, hwToken);
         }
 
         public string GetVersionOfSPZserver(string hwToken)
         {
-            throw new NotImplementedException();
+            return (string)Scalar("SELECT version FROM spzservers WHERE hwtoken = ?", hwToken) ?? "";
         }
 
         public string GetVersionOfMainServer()
         {
-            throw new NotImplementedException();
+            return AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "MainServer").GetName().Version.ToString();
         }
 
         #endregion
@@ -399,47 +409,57 @@ namespace SPZCommons
 
         public GetListMsg GetList(int listType)
         {
-            throw new NotImplementedException();
+            return TableMsg<GetListMsg>("lists", "SELECT * FROM lists WHERE listtype = ?", listType);
         }
 
         public void UpdateOnePass(int listType, string plate, int value)
         {
-            throw new NotImplementedException();
+            Execute("UPDATE lists SET value = ? WHERE listtype = ? AND plate = ?", value, listType, plate);
         }
 
         public GetCompaniesMsg GetCompanies()
         {
-            throw new NotImplementedException();
+            return TableMsg<GetCompaniesMsg>("companies", "SELECT * FROM companies");
         }
 
         public bool SaveCompanies(GetTableMSG gtm)
         {
-            throw new NotImplementedException();
+            gtm.m_tableName = "companies";
+            return SetTableAsDataset(gtm);
         }
 
         public UserPermissions CheckUser(string userName, string hashPass)
         {
-            throw new NotImplementedException();
+            DataTable dt = Table("SELECT * FROM users WHERE name = ? AND hashpass = ?", userName, hashPass);
+            if (dt.Rows.Count == 0)
+                return new UserPermissions { bRet = false };
+            DataRow dr = dt.Rows[0];
+            return new UserPermissions
+            {
+                bRet = true, m_id = (int)dr["id"], m_role = (int)dr["role"], m_edit = (bool)dr["edit"], m_popup = (bool)dr["popup"], m_gates = (bool)dr["gates"],
+                m_delete = (bool)dr["del"], m_companies = (bool)dr["companies"], m_gatesss = (string)dr["gatesss"], m_popuphold = (bool)dr["popuphold"], m_company = (string)dr["company"]
+            };
         }
 
         public int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete, bool companies, string gatesss, bool popuphold, string company)
         {
-            throw new NotImplementedException();
+            return Convert.ToInt32(Scalar("INSERT IGNORE INTO users (name, role, hashpass, edit, popup, gates, del, companies, gatesss, popuphold, company) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?); "
+                + "SELECT IF(ROW_COUNT() > 0, LAST_INSERT_ID(), -1)", userName, role, hashPass, edit, popup, gates, delete, companies, gatesss, popuphold, company));
         }
 
         public int DeleteUser(string userName, int id)
         {
-            throw new NotImplementedException();
+            return Execute("DELETE FROM users WHERE name = ? AND id = ?", userName, id);
         }
 
         public void ChangeUserPass(string userName, string hashPass)
         {
-            throw new NotImplementedException();
+            Execute("UPDATE users SET hashpass = ? WHERE name = ?", hashPass, userName);
         }
 
         public void WriteLog(string message, string id, long ticks, int msgType, string dateTime)
         {
-            throw new NotImplementedException();
+            Execute("INSERT INTO logs (message, sender, ticks, msgtype, datetime) VALUES (?, ?, ?, ?, ?)", message, id, ticks, msgType, dateTime);
         }
 
         #endregion
@@ -470,22 +490,38 @@ namespace SPZCommons
 
         public void SaveImage(ImageInfoMsg msg)
         {
-            throw new NotImplementedException();
+            string path = Path.Combine(m_imageDirectory, string.Format(m_fileFormat, msg.m_plate, new DateTime(msg.m_ticks), msg.m_gate) + "." + m_pictureFormat);
+            using (Image image = Image.FromStream(new MemoryStream(msg.m_data)))
+            using (Bitmap bmp = new Bitmap(image))
+            {
+                if (m_writeIntoPicture)
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    using (Font font = new Font(FontFamily.GenericSansSerif, 12))
+                        g.DrawString(msg.m_plate + " " + new DateTime(msg.m_ticks), font, Brushes.Yellow, 5, 5);
+                bmp.Save(path, m_pictureFormat == "png" ? ImageFormat.Png : m_pictureFormat == "bmp" ? ImageFormat.Bmp : ImageFormat.Jpeg);
+            }
+            Execute("INSERT INTO images (recid, input, path) VALUES (?, ?, ?)", msg.m_recId, msg.m_bInput, path);
         }
 
         public ImageInfoMsg GetImage(ImageInfoMsg msg)
         {
-            throw new NotImplementedException();
+            DataTable dt = Table("SELECT * FROM images WHERE recid = ? AND input = ? ORDER BY id DESC LIMIT 1", msg.m_recId, msg.m_bInput);
+            return dt.Rows.Count == 0 ? new ImageInfoMsg { bRet = false } : ReadImage(dt.Rows[0]);
         }
 
         public ImagesInfoMsg GetImages(ImageInfoMsg msg)
         {
-            throw new NotImplementedException();
+            return new ImagesInfoMsg { m_images = Table("SELECT * FROM images WHERE recid = ?", msg.m_recId).Rows.Cast<DataRow>().Select(ReadImage).ToList() };
         }
 
         public void DeleteImages(int days, string dir)
         {
-            throw new NotImplementedException();
+            foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                if (File.GetLastWriteTime(f) < DateTime.Now.AddDays(-days))
+                {
+                    File.Delete(f);
+                    Execute("DELETE FROM images WHERE path = ?", f);
+                }
         }
 
         #endregion
@@ -494,32 +530,53 @@ namespace SPZCommons
 
         public bool PastePartOfUpdateFile(string file, int size, string fName)
         {
-            throw new NotImplementedException();
+            if (file.Length != size)
+                return false;
+            Execute("INSERT INTO updateparts (fname, part) VALUES (?, ?)", fName, file);
+            return true;
         }
 
         public bool CheckSumAndInstall(long kb, int id)
         {
-            throw new NotImplementedException();
+            string fName = (string)Scalar("SELECT fname FROM updateparts ORDER BY id DESC LIMIT 1");
+            if (Convert.ToInt64(Scalar("SELECT CEIL(SUM(LENGTH(FROM_BASE64(part))) / 1024) FROM updateparts WHERE fname = ?", fName)) == kb)
+            {
+                Execute("REPLACE INTO updates (id, fname, kb, ticks) VALUES (?, ?, ?, ?)", id, fName, kb, DateTime.Now.Ticks);
+                return true;
+            }
+            Execute("DELETE FROM updateparts WHERE fname = ?", fName);
+            return false;
         }
 
         public string GetLatestVersion()
         {
-            throw new NotImplementedException();
+            return Convert.ToString(Scalar("SELECT MAX(id) FROM updates"));
         }
 
         public int GetCountofSizeSPZupdateFile()
         {
-            throw new NotImplementedException();
+            return Convert.ToInt32(Scalar("SELECT COUNT(*) FROM updateparts WHERE fname = " + m_latestUpdate));
         }
 
         public string DownloadPartOfSpzserverUpdate(int count)
         {
-            throw new NotImplementedException();
+            return (string)Scalar("SELECT part FROM updateparts WHERE fname = " + m_latestUpdate + " ORDER BY id LIMIT ?, 1", count);
         }
 
         public void RestartSPZserver()
         {
-            throw new NotImplementedException();
+            try
+            {
+                ServiceController sc = new ServiceController("SPZServer");
+                sc.Stop();
+                sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(5));
+                sc.Start();
+                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(5));
+            }
+            catch (Exception ex)
+            {
+                logMain.Log(ex, "RestartSPZserver");
+            }
         }
 
         #endregion

@@ -30,17 +30,18 @@ namespace MainServer.Tests
 			Directory.CreateDirectory(Path.GetDirectoryName(m_oldLog));
 			File.WriteAllText(m_oldLog, "");
 			m_barix.Start();
+			Connection connection = new Connection(false);
+			connection.Init();
+			connection.WriteNewSettings("<settings><barixIP>127.0.0.1</barixIP><picturePath>" + m_pictures + "</picturePath>"
+				+ "<pictureFormat>png</pictureFormat><writeIntoPicture>true</writeIntoPicture></settings>", (int)GetSettingsMsg.eSType.MAIN_SERVER, "");
 			Assert.True(m_thread.Init());
+			if (m_barix.Pending())
+				m_barixClient = m_barix.AcceptTcpClient();
 			for (int i = 0; m_client == null; i++)
 			{
 				try { m_client = new TcpClient("127.0.0.1", 36363); }
 				catch (SocketException) { if (i > 50) throw; Thread.Sleep(100); }
 			}
-			Call("WriteNewSettings", "<settings><barixIP>127.0.0.1</barixIP><picturePath>" + m_pictures + "</picturePath>"
-				+ "<pictureFormat>png</pictureFormat><writeIntoPicture>true</writeIntoPicture></settings>", (int)GetSettingsMsg.eSType.MAIN_SERVER, "");
-			if (Until(m_barix.Pending))
-				m_barixClient = m_barix.AcceptTcpClient();
-			Thread.Sleep(5500); // every client session takes the applied settings within 5 s
 		}
 
 		public object Call(string method, params object[] args)

@@ -42,43 +42,39 @@ namespace SPZCommons
 
         #region helpers
 
-        private MySqlCommand Command(MySqlConnection con, string sql, object[] args)
+        // runs one command on its own connection
+        private T Run<T>(string sql, object[] args, Func<MySqlCommand, T> run)
         {
-            MySqlCommand cmd = new MySqlCommand(sql, con);
-            foreach (object a in args)
-                cmd.Parameters.Add(new MySqlParameter { Value = a });
-            return cmd;
+            using (MySqlConnection con = new MySqlConnection(m_conString))
+            {
+                con.Open();
+                MySqlCommand cmd = new MySqlCommand(sql, con);
+                foreach (object a in args)
+                    cmd.Parameters.Add(new MySqlParameter { Value = a });
+                return run(cmd);
+            }
         }
 
         private int Execute(string sql, params object[] args)
         {
-            using (MySqlConnection con = new MySqlConnection(m_conString))
-            {
-                con.Open();
-                return Command(con, sql, args).ExecuteNonQuery();
-            }
+            return Run(sql, args, cmd => cmd.ExecuteNonQuery());
         }
 
         private object Scalar(string sql, params object[] args)
         {
-            using (MySqlConnection con = new MySqlConnection(m_conString))
-            {
-                con.Open();
-                object o = Command(con, sql, args).ExecuteScalar();
-                return o == DBNull.Value ? null : o;
-            }
+            object o = Run(sql, args, cmd => cmd.ExecuteScalar());
+            return o == DBNull.Value ? null : o;
         }
 
         private DataTable Table(string sql, params object[] args)
         {
-            using (MySqlConnection con = new MySqlConnection(m_conString))
+            return Run(sql, args, cmd =>
             {
-                con.Open();
                 DataTable dt = new DataTable();
-                using (MySqlDataReader r = Command(con, sql, args).ExecuteReader())
+                using (MySqlDataReader r = cmd.ExecuteReader())
                     dt.Load(r);
                 return dt;
-            }
+            });
         }
 
         private T TableMsg<T>(string tableName, string sql, params object[] args) where T : GetTableMSG, new()

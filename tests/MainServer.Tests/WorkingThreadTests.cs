@@ -26,8 +26,8 @@ namespace MainServer.Tests
 			Assert.True(Directory.Exists(Path.Combine(m_service.m_pictures, "exp")));
 
 			ServerInfo si = new ServerInfo();
-			si.ParseFromXml("<settings><barixIP>10.0.0.9</barixIP></settings>");
-			Assert.Equal("10.0.0.9", si.m_BarixIP);
+			si.ParseFromXml("<settings><barixIP>127.0.0.9</barixIP></settings>");
+			Assert.Equal("127.0.0.9", si.m_BarixIP);
 			Assert.Equal("{1:yyyyMMdd_HHmmss}_{0}", si.m_FileFormat);
 			Assert.Equal("jpg", si.m_pictureFormat);
 			Assert.Equal("00:00", si.m_newDay);

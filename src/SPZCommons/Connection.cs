@@ -163,9 +163,7 @@ namespace SPZCommons
         {
             try
             {
-                using (MySqlConnection con = new MySqlConnection(m_conString))
-                    con.Open();
-                return true;
+                return Scalar("SELECT 1") != null;
             }
             catch (Exception ex)
             {

@@ -13,8 +13,7 @@ namespace SPZCommons
 
         public static void EncryptString(ref string result, string text)
         {
-            byte[] data = Encoding.UTF8.GetBytes(text);
-            result = Convert.ToBase64String(Transform(true, data));
+            result = Convert.ToBase64String(Transform(true, Encoding.UTF8.GetBytes(text)));
         }
 
         public static void DecryptString(ref string result, string text)

@@ -19,8 +19,8 @@ namespace MainServer.Tests
 			m_service = service;
 		}
 
-		// a CUSTOM_PARAM row: cp0 reads a loopback device, cp1 a silent one and answers handed in by a gate server as <IN7>..</IN7>,
-		// cp2 has no ;DATA; in its format, cp3 has tcpFill 0
+		// a CUSTOM_PARAM row: cp0 reads a loopback device, cp1 and cp4 a silent one and answers handed in by a gate server as <IN7>..</IN7>
+		// and <IN8>..</IN8>, cp2 has no ;DATA; in its format, cp3 has tcpFill 0
 		private TcpClient Device()
 		{
 			if (s_device != null)
@@ -32,7 +32,7 @@ namespace MainServer.Tests
 			m_service.Call("CustomExecuteNonQuery", "DELETE FROM customparams WHERE gate = 'GATE-CP'");
 			m_service.Call("WriteNewSettings", "<settings><customComponents>"
 				+ Cp(0, 1, device, "W:;DATA;kg", "") + Cp(1, 1, s_gateway, "T=;DATA;C", "IN7") + Cp(2, 1, device, "W:", "") + Cp(3, 0, s_unfilled, "W:;DATA;kg", "")
-				+ "</customComponents></settings>", (int)GetSettingsMsg.eSType.CUSTOM_PARAM, "");
+				+ Cp(4, 1, s_gateway, "H=;DATA;%", "IN8") + "</customComponents></settings>", (int)GetSettingsMsg.eSType.CUSTOM_PARAM, "");
 			Assert.True(Service.Until(device.Pending));
 			return s_device = device.AcceptTcpClient();
 		}
@@ -62,9 +62,9 @@ namespace MainServer.Tests
 		public void AnswerHandedInOverRpcIsSavedAndCleared()
 		{
 			Device();
-			m_service.Call("ResponseFromTcpAcquired", "<IN7>T=21C</IN7>");
-			Assert.True(Service.Until(() => Rows("param = 1 AND value = '21'") == 1));
-			Assert.DoesNotContain("IN7", new Connection(false).Get_ResponseFromTcpAcquired());
+			m_service.Call("ResponseFromTcpAcquired", "<IN7>T=21C</IN7><IN8>H=40%</IN8>");
+			Assert.True(Service.Until(() => Rows("param = 1 AND value = '21'") == 1 && Rows("param = 4 AND value = '40'") == 1));
+			Assert.DoesNotContain("IN", new Connection(false).Get_ResponseFromTcpAcquired());
 		}
 	}
 }

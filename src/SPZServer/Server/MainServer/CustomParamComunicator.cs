@@ -118,6 +118,7 @@ namespace MainServer
 
 			  if (s == "")
 			  {
+				List<String> zachovane = new List<String>();
 				//string kam sa este musi pozriet
 				foreach (CustomParamInfo param in m_params)
 				{
@@ -154,7 +155,7 @@ namespace MainServer
 						//orez nam cast prikazu aby dalsi Param dal mohol pouzit 
 						String zachova = s.Substring(begIdxI, begIdxO - begIdxI);
 						m_connection.Clear_ResponseFromTcpAcquired(begIdxI - inpIdBegin.Length, begIdxO + inpIdEnd.Length);
-						s = zachova;
+						zachovane.Add(zachova);
 					  }
 					  catch (Exception ex)
 					  {
@@ -163,6 +164,7 @@ namespace MainServer
 					}
 				  }
 				}
+				s = String.Join("\n", zachovane);
 
 				if (s == "")
 				  return;

@@ -47,6 +47,8 @@ namespace SPZCommons
         public void RemoveLogsOlderThan(int days)
         {
             DateTime day;
+            if (!Directory.Exists(m_dir))
+                return;
             foreach (string f in Directory.GetFiles(m_dir, "*.log"))
                 if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(f), "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out day)
                     && day < DateTime.Today.AddDays(-days))

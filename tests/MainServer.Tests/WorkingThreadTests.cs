@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using ClosedXML.Excel;
@@ -43,6 +45,42 @@ namespace MainServer.Tests
 			ExpectOnBarix(m_service.Call<long>("GetCountofSelect", inside));
 		}
 
+		[Fact]
+		public void BarixRelayCommandEndsWithCarriageReturn()
+		{
+			object barix = typeof(WorkingThread).GetField("m_barix", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_service.m_thread);
+			barix.GetType().GetMethod("SendData", new[] { typeof(int) }).Invoke(barix, new object[] { 3 });
+			BinaryReader r = new BinaryReader(m_service.m_barixClient.GetStream());
+			Assert.True(Service.Until(() =>
+			{
+				string command = "";
+				for (char c = ' '; c != '\r'; command += c)
+					c = (char)r.ReadByte();
+				return command == "Setio,3,20\r";
+			}));
+		}
+
+		[Fact]
+		public void BarixUnreachableAtFirstGetsTheCountWhenItComesUp()
+		{
+			TcpListener display = new TcpListener(IPAddress.Loopback, 0);
+			display.Start();
+			int port = ((IPEndPoint)display.LocalEndpoint).Port;
+			display.Stop();
+			Type type = typeof(WorkingThread).Assembly.GetType("MainServer.BarixComunicator");
+			object barix = Activator.CreateInstance(type);
+			type.GetMethod("Connect", new[] { typeof(string), typeof(int) }).Invoke(barix, new object[] { "127.0.0.1", port });
+			type.GetMethod("SendData", new[] { typeof(byte[]) }).Invoke(barix, new object[] { Encoding.ASCII.GetBytes("2112311111005\r") });
+			display = new TcpListener(IPAddress.Loopback, port);
+			display.Start();
+			Assert.True(Service.Until(display.Pending));
+			TcpClient client = display.AcceptTcpClient();
+			client.ReceiveTimeout = 15000;
+			Assert.Equal("2112311111005\r", Encoding.ASCII.GetString(new BinaryReader(client.GetStream()).ReadBytes(14)));
+			type.GetMethod("Disconect").Invoke(barix, null);
+			display.Stop();
+		}
+
 		private void ExpectOnBarix(long count)
 		{
 			m_service.m_barixClient.ReceiveTimeout = 15000;
@@ -62,6 +100,14 @@ namespace MainServer.Tests
 
 			ws = Export("INSERT INTO carresults (plate, ticksinput) VALUES ('EXP2', " + ticks + ")");
 			Assert.Equal(new[] { "ŠPZ", "PRÍCHOD", "ODCHOD", "POZNÁMKA" }, ws.Row(1).CellsUsed().Select(c => c.GetString()));
+		}
+
+		[Fact]
+		public void LogCleanupWithoutLogsFolderDoesNothing()
+		{
+			Directory.Delete(Path.GetDirectoryName(m_service.m_oldLog), true);
+			new LogFile("Tests").RemoveLogsOlderThan(1);
+			Logger.Log("logs folder made again"); // today's log, as ServiceLogsAndAnswersOnItsPort expects
 		}
 
 		private IXLWorksheet Export(string insert)

@@ -140,7 +140,7 @@ namespace MainServer
 		  if (m_stream == null)
 			return;
 
-		  string s = string.Format("Setio,{0},{1}/r", rele, 20); // = "Setio,{0},{1}/r"
+		  string s = string.Format("Setio,{0},{1}\r", rele, 20); // = "Setio,{0},{1}\r"
 
 		  byte[] msgData = System.Text.Encoding.UTF8.GetBytes(s);
 
@@ -159,10 +159,10 @@ namespace MainServer
 	  {
 		try
 		{
+		  m_actualData = dataToSend;
 		  if (m_stream == null)
 			return;
 
-		  m_actualData = dataToSend;
 		  m_stream.Write(dataToSend, 0, dataToSend.Length);
 		}
 		catch (Exception e)

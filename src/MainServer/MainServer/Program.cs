@@ -242,7 +242,7 @@ namespace MainServer
 		  {
 			ServiceController sc = new ServiceController("MainService");
 			if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending)
-			  sc.ExecuteCommand(129);
+			  sc.ExecuteCommand((int)Defines.eCommands.SETTINGS_CHANGE);
 			return;
 		  }
 
@@ -259,7 +259,7 @@ namespace MainServer
 		{
 		  ServiceController sc = new ServiceController("MainService");
 		  if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending)
-			sc.ExecuteCommand(129);
+			sc.ExecuteCommand((int)Defines.eCommands.SETTINGS_CHANGE);
 		}
 		catch
 		{

@@ -530,7 +530,7 @@ namespace MainServer
                 if (m_si.m_BarixIP != si.m_BarixIP)
                 {
                     m_barix.Disconect();
-                    m_barix.Connect(si.m_BarixIP, 1000);
+                    m_barix.Connect(si.m_BarixIP, BarixInfo.defaultBarixPort);
                 }
                 if (m_si.m_FileFormat != si.m_FileFormat)
                 {

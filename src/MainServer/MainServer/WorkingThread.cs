@@ -315,7 +315,7 @@ namespace MainServer
         {
             try
             {
-                System.DateTime now = DateTime.Now;
+                DateTime now = DateTime.Now;
 
                 DateTime pomTS = DateTime.Parse(m_si.m_newDay);
                 int hour = pomTS.Hour;
@@ -323,17 +323,14 @@ namespace MainServer
                 
                 if (bInitMidnight)
                 {
-                    DateTime pom1 = m_today.AddHours(-hour);
                     var td = m_today.AddHours(-hour).AddMinutes(minute == 0 ? 0 : -minute).Date;
                     var tn = now.AddHours(-hour).AddMinutes(minute == 0 ? 0 : -minute).Date;
 
                     if (td < tn )
                     {
-                        bool withexport = true;
-
                         m_connection.logMain.Log(string.Format("ControlMidnight TODAY: {0} / NOW: {1}", td, tn));
 
-                        DeleteCTandExport(withexport);
+                        DeleteCTandExport(withexport: true);
 
                         m_connection.logMain.RemoveLogsOlderThan(1);         
                     }
@@ -342,7 +339,7 @@ namespace MainServer
                 {
 
                     bInitMidnight = true;
-                    m_today = DateTime.Now + TimeSpan.FromHours(0);
+                    m_today = DateTime.Now;
 
                     m_connection.logMain.RemoveLogsOlderThan(1);
                 }
@@ -415,8 +412,6 @@ namespace MainServer
                     if (!string.IsNullOrEmpty(dr["company"].ToString())) if (!list.Contains("company")) list.Add("company");
                     if (!string.IsNullOrEmpty(dr["speed"].ToString()) && speedi != 0) if (!list.Contains("speed")) list.Add("speed");
 
-                    string pom = dr["speed"].ToString();
-
                 }
                 m_connection.logMain.Log("DELETEctAndEXP C");
 
@@ -442,25 +437,24 @@ namespace MainServer
 
                 var workBook = new XLWorkbook();
 
-                DataTable dt2 = dt;
                 // Remove control characters from text values
 
-                foreach (DataRow dr in dt2.Rows)
-                    for (int index = 0; index < dt2.Columns.Count; index++)
-                        if (dt2.Columns[index].DataType == typeof(String))
+                foreach (DataRow dr in dt.Rows)
+                    for (int index = 0; index < dt.Columns.Count; index++)
+                        if (dt.Columns[index].DataType == typeof(String))
                             dr[index] = ReplaceHexadecimalSymbols((string)dr[index]);
 
-                var worksheet = workBook.Worksheets.Add(dt2);
+                var worksheet = workBook.Worksheets.Add(dt);
 
                 var ws = worksheet.Protect("123");
                 ws.AllowElement(XLSheetProtectionElements.AutoFilter);
                 ws.AllowElement(XLSheetProtectionElements.Sort);
 
-                string filePath = Path.Combine(m_si.m_PicturePath, "exp", "exp_" + System.DateTime.Now.ToString("dd.MM.yyyy.fff") + ".xlsx");
+                string filePath = Path.Combine(m_si.m_PicturePath, "exp", "exp_" + DateTime.Now.ToString("dd.MM.yyyy.fff") + ".xlsx");
 
                 workBook.SaveAs(filePath);
 
-                m_today = DateTime.Now + TimeSpan.FromHours(0);
+                m_today = DateTime.Now;
 
                 string query = string.Format("DELETE FROM carsToday where id in (SELECT id from ( SELECT ID FROM carsToday JOIN carresults USING(ID) where (ticksInput != 0 AND ticksInput < {0}) OR (ticksOutput != 0 and ticksOutput < {0}) ) AS TABLEPOM)", m_today.Ticks);
 
@@ -468,7 +462,7 @@ namespace MainServer
       
 
                 // saved file set as read only
-                File.SetAttributes(@filePath, System.IO.FileAttributes.ReadOnly);
+                File.SetAttributes(filePath, FileAttributes.ReadOnly);
 
             }
             catch (Exception exc)
@@ -572,8 +566,7 @@ namespace MainServer
                 TcpClient tcpClient = (TcpClient)client;
                 NetworkStream clientStream = tcpClient.GetStream();
 
-                RPCService s = null;
-                s = new RPCService();
+                RPCService s = new RPCService();
                 s.InitMainServer(tcpClient.Client.RemoteEndPoint.ToString());
 
                 ProtoBufRemote.RpcController controller = new ProtoBufRemote.RpcController();
@@ -647,7 +640,7 @@ namespace MainServer
 
                 data[12] = (byte)(48 + value);
                 
-                data[13] = (byte)13;
+                data[13] = 13;
                 m_barix.SendData(data);
             }
             catch (Exception ex)

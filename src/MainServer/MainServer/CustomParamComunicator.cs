@@ -30,11 +30,11 @@ namespace MainServer
     }
   }
 
-  class CustomParamComunicator : MainServer.BarixComunicator
+  class CustomParamComunicator : BarixComunicator
   {
-    private SPZCommons.Connection m_connection;
+    private Connection m_connection;
 
-    public void AddParam(string dataFormat, int paramId, string gateId, SPZCommons.ESPZInputType inputType, bool bIfLast, string inpId)
+    public void AddParam(string dataFormat, int paramId, string gateId, ESPZInputType inputType, bool bIfLast, string inpId)
     {
       try
       {
@@ -46,13 +46,9 @@ namespace MainServer
         cpi.m_dataFormat = dataFormat;
         cpi.inp_id = inpId;
 
-        bool b = dataFormat.Contains(";DATA;");
-
-        if (b)
+        if (dataFormat.Contains(";DATA;"))
         {
-          int i;
-
-          i = dataFormat.IndexOf(";DATA;");
+          int i = dataFormat.IndexOf(";DATA;");
           if (i > 0)
             cpi.dataFormatParts[0] = dataFormat.Substring(0, i);
           else
@@ -85,7 +81,7 @@ namespace MainServer
     public String m_ip = "";
     public int m_port = -1;
 
-    public CustomParamComunicator(SPZCommons.Connection connection, string ip, int port)
+    public CustomParamComunicator(Connection connection, string ip, int port)
     {
       try
       {
@@ -128,10 +124,10 @@ namespace MainServer
 				  if (!string.IsNullOrEmpty(param.inp_id) && s.Contains(inpIdBegin))
 				  {
 					bool bIdOk = false;
-					bool bIdO2k = false;
+					bool bIdEndOk = false;
 
 					int begIdxI = 0;
-					int begIdxO = s.Length;
+					int endIdxI = s.Length;
 
 					// ID
 					begIdxI = s.IndexOf(inpIdBegin);
@@ -140,21 +136,21 @@ namespace MainServer
 					{
 					  bIdOk = true;
 					  begIdxI += inpIdBegin.Length;
-					  begIdxO = s.IndexOf(inpIdEnd, begIdxI); // ID
-					  if (begIdxO >= 0)
+					  endIdxI = s.IndexOf(inpIdEnd, begIdxI); // ID
+					  if (endIdxI >= 0)
 					  {
-						bIdO2k = true;
+						bIdEndOk = true;
 					  }
 					}
 
 
-					if (bIdO2k && bIdOk) // aj ID aj IDEND uzz najdene
+					if (bIdEndOk && bIdOk) // aj ID aj IDEND uzz najdene
 					{
 					  try
 					  {
 						//orez nam cast prikazu aby dalsi Param dal mohol pouzit 
-						String zachova = s.Substring(begIdxI, begIdxO - begIdxI);
-						m_connection.Clear_ResponseFromTcpAcquired(begIdxI - inpIdBegin.Length, begIdxO + inpIdEnd.Length);
+						String zachova = s.Substring(begIdxI, endIdxI - begIdxI);
+						m_connection.Clear_ResponseFromTcpAcquired(begIdxI - inpIdBegin.Length, endIdxI + inpIdEnd.Length);
 						zachovane.Add(zachova);
 					  }
 					  catch (Exception ex)
@@ -172,12 +168,8 @@ namespace MainServer
 
 			  String[] lines = s.Split(new String[] { "\r\n", "\n" }, StringSplitOptions.None);
 
-			  String line = s;
-
-			  foreach (String it in lines)
+			  foreach (String line in lines)
 			  {
-				line = it;
-
 				foreach (CustomParamInfo param in m_params)
 				{
 				  int begIdxI = 0;

@@ -140,7 +140,7 @@ namespace MainServer
 		  if (m_stream == null)
 			return;
 
-		  string s = string.Format("Setio,{0},{1}\r", rele, 20); // = "Setio,{0},{1}\r"
+		  string s = string.Format("Setio,{0},{1}\r", rele, 20);
 
 		  byte[] msgData = System.Text.Encoding.UTF8.GetBytes(s);
 

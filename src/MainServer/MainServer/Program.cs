@@ -157,7 +157,7 @@ namespace MainServer
 					e.MoveNext();
 					string temp = "";
 					Crypto.EncryptString(ref temp, e.Current.ToString());
-					ChangeSettings("password", temp); // "password"
+					ChangeSettings("password", temp);
 					bMoreSettings = true;
 				  }
 				  break;
